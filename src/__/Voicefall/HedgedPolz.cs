@@ -66,12 +66,12 @@ public static class Hedged
 
                 var cause = done.Exception?.InnerException ?? new OperationCanceledException();
                 if (!isTransient(cause))
-                    ExceptionDispatchInfo.Throw(cause);
+                    ExceptionDispatchInfo.Capture(cause).Throw();
 
                 if (started < 2)
                     pending.Add(Start(started++));
                 else if (pending.Count == 0)
-                    ExceptionDispatchInfo.Throw(cause);
+                    ExceptionDispatchInfo.Capture(cause).Throw();
             }
         }
         finally
